@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
@@ -29,7 +30,9 @@ namespace Microsoft.SharePoint
         {
             XElement root = Load();
             change(root);
-            root.Save(FilePath);
+            // Carriage returns are written as character references so that scripts come back unchanged.
+            using (XmlWriter writer = XmlWriter.Create(FilePath, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
+                root.Save(writer);
         }
     }
 }
