@@ -17,6 +17,7 @@ public class ManageJobsTests : IDisposable
 {
     private readonly string store = Path.Combine(Path.GetTempPath(), "farm-" + Guid.NewGuid() + ".xml");
     private readonly Process server;
+    private readonly int port;
     private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
     private string html;
 
@@ -25,7 +26,7 @@ public class ManageJobsTests : IDisposable
         Environment.SetEnvironmentVariable("SPFARM_STORE", store);
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         string root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
@@ -44,6 +45,7 @@ public class ManageJobsTests : IDisposable
     {
         server.Kill(true);
         server.WaitForExit();
+        Directory.Delete(Path.Combine(Path.GetTempPath(), "sppowershell-site-" + port), true);
         Environment.SetEnvironmentVariable("SPFARM_STORE", null);
         File.Delete(store);
     }
