@@ -20,6 +20,7 @@ public class ManageJobsTests : IDisposable
     private readonly int port;
     private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
     private string html;
+    private const string Textarea = "<textarea[^>]*>\r?\n?(.*?)</textarea>";
 
     public ManageJobsTests()
     {
@@ -131,19 +132,19 @@ public class ManageJobsTests : IDisposable
         Post("ManageJobs.aspx", ("__EVENTTARGET", "dpdTimerjobs"), ("dpdTimerjobs", Guid.Empty.ToString()));
         Post("ManageJobs.aspx", ("__EVENTTARGET", "dpdTimerjobs"), ("dpdTimerjobs", id.ToString()));
         Assert.Equal("Weekly report", Field("<input[^>]*value=\"([^\"]*)\"[^>]*name=\"JobName\""));
-        Assert.StartsWith("<# PowerShell Job created by", Field("<textarea[^>]*>\r?\n?(.*?)</textarea>"));
+        Assert.StartsWith("<# PowerShell Job created by", Field(Textarea));
 
         // The Edit button's script opens the dialog for the selected job.
         string dialog = Field("window.location.href = '([^']*)'");
         Assert.Equal("EditScript.aspx?JobId=" + id, dialog);
         html = http.GetStringAsync(dialog).Result;
-        Assert.StartsWith("<# PowerShell Job created by", Field("<textarea[^>]*>\r?\n?(.*?)</textarea>"));
+        Assert.StartsWith("<# PowerShell Job created by", Field(Textarea));
         Post(dialog, ("txtScript", "Get-Date\r\n'report done'"), ("btnSave", "Save"));
         Assert.Contains("PowerShell Timer Jobs", html);
         Assert.Equal("Get-Date\r\n'report done'", Jobs().Single().Properties["PSScript"]);
 
         Post("ManageJobs.aspx", ("__EVENTTARGET", "dpdTimerjobs"), ("dpdTimerjobs", id.ToString()));
-        Assert.Equal("Get-Date\r\n'report done'", Field("<textarea[^>]*>\r?\n?(.*?)</textarea>"));
+        Assert.Equal("Get-Date\r\n'report done'", Field(Textarea));
         Post("ManageJobs.aspx", ("cbActived", null), ("dpdServer", SPServer.Local.Id.ToString()), ("btnAddOrUpdate", "Update"));
         SPJobDefinition job = Jobs().Single();
         Assert.Equal(id, job.Id);

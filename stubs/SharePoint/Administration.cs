@@ -242,7 +242,8 @@ namespace Microsoft.SharePoint.Administration
         public int EndMinute { get; set; }
     }
 
-    public class SPDailySchedule : SPSchedule
+    /// <summary>The stand-in's own base of the schedules that run between a begin and an end time.</summary>
+    public abstract class TimeRangeSchedule : SPSchedule
     {
         public int BeginHour { get; set; }
         public int BeginMinute { get; set; }
@@ -252,26 +253,16 @@ namespace Microsoft.SharePoint.Administration
         public int EndSecond { get; set; }
     }
 
-    public class SPWeeklySchedule : SPSchedule
+    public class SPDailySchedule : TimeRangeSchedule { }
+
+    public class SPWeeklySchedule : TimeRangeSchedule
     {
-        public int BeginHour { get; set; }
-        public int BeginMinute { get; set; }
-        public int BeginSecond { get; set; }
-        public int EndHour { get; set; }
-        public int EndMinute { get; set; }
-        public int EndSecond { get; set; }
         public DayOfWeek BeginDayOfWeek { get; set; }
         public DayOfWeek EndDayOfWeek { get; set; }
     }
 
-    public class SPMonthlySchedule : SPSchedule
+    public class SPMonthlySchedule : TimeRangeSchedule
     {
-        public int BeginHour { get; set; }
-        public int BeginMinute { get; set; }
-        public int BeginSecond { get; set; }
-        public int EndHour { get; set; }
-        public int EndMinute { get; set; }
-        public int EndSecond { get; set; }
         public int BeginDay { get; set; }
         public int EndDay { get; set; }
     }
