@@ -150,6 +150,14 @@ public class ManageJobsTests : IDisposable
         Assert.Equal(id, job.Id);
         Assert.True(job.IsDisabled);
 
+        // The same name with another lock type: a new job with the old script replaces the old one.
+        Post("ManageJobs.aspx", ("cbRunAsJob", null), ("dpdServer", SPServer.Local.Id.ToString()), ("btnAddOrUpdate", "Update"));
+        job = Jobs().Single();
+        Assert.NotEqual(id, job.Id);
+        Assert.Equal(SPJobLockType.None, job.LockType);
+        Assert.Equal("Get-Date\r\n'report done'", job.Properties["PSScript"]);
+        id = job.Id;
+
         Post("ManageJobs.aspx", ("JobName", "Monthly report"), ("cbActived", "on"), ("btnAddOrUpdate", "Update"));
         job = Jobs().Single();
         Assert.NotEqual(id, job.Id);

@@ -161,6 +161,9 @@ namespace Microsoft.SharePoint.Administration
         {
             SPFarmStore.Change(root =>
             {
+                // As in SharePoint, no two objects under one parent share a name.
+                if (root.Elements("Job").Any(j => (Guid)j.Attribute("Parent") == parentId && (Guid)j.Attribute("Id") != Id && string.Equals((string)j.Attribute("Name"), Name, StringComparison.OrdinalIgnoreCase)))
+                    throw new InvalidOperationException("An object named \"" + Name + "\" already exists under the parent " + parentId + ".");
                 Mine(root).Remove();
                 root.Add(new XElement("Job", new XAttribute("Type", GetType().FullName + ", " + GetType().Assembly.GetName().Name),
                     new XAttribute("Id", Id), new XAttribute("Name", Name), new XAttribute("Title", Title ?? ""),

@@ -682,6 +682,12 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                 newjd.Properties["PSScript"] = psscript;
                 txtPowerShellScript.Text = psscript;
 
+                // The old job keeps the name under the timer service until it is deleted.
+                if (curJobDef != null && string.Equals(curJobDef.Name, newjd.Name, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    curJobDef.Delete();
+                    curJobDef = null;
+                }
 
                 newjd.Update();
 
