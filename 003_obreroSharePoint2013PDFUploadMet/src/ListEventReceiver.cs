@@ -21,7 +21,9 @@ namespace obrero.SharePoint2013.PDFUploadMetadataExtractor
         /// <param name="erType">Type of event receiver</param>
         public static void AddListItemEventReceiver(SPList list, SPEventReceiverType erType)
         {               
+#if DEBUG
             System.Diagnostics.Debugger.Launch();
+#endif
 
             // Add a list item event receiver using current assembly. We are going to remove it during feature deactivation.
             SPEventReceiverDefinition eventReceiver = list.EventReceivers.Add();

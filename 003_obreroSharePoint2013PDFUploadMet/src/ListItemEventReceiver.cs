@@ -23,7 +23,9 @@ namespace obrero.SharePoint2013.PDFUploadMetadataExtractor
         public override void ItemAdded(SPItemEventProperties properties)
         {
             base.ItemAdded(properties);
+#if DEBUG
             System.Diagnostics.Debugger.Launch();
+#endif
 
             try
             {

@@ -19,7 +19,7 @@ namespace obrero.SharePoint2013.PDFUploadMetadataExtractor.EventReceiver1
         {
             base.ItemAdded(properties);
 
-            System.Diagnostics.Debugger.Break();
+            if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
         }
     }
 }

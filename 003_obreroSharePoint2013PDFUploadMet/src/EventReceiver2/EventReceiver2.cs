@@ -17,7 +17,7 @@ namespace obrero.SharePoint2013.PDFUploadMetadataExtractor.EventReceiver2
         public override void ListAdding(SPListEventProperties properties)
         {
             base.ListAdding(properties);
-            System.Diagnostics.Debugger.Break();
+            if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
         } 
     }
 }
