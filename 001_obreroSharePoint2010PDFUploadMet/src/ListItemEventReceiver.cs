@@ -36,8 +36,8 @@ namespace obrero.SharePoint2010.PDFUploadMetadataExtractor
                     // check for non-empty title
                     if (!string.IsNullOrEmpty(pdfreader.Info["Title"]))
                     {
-                        // update item by item guid
-                        file.Item[new Guid("{fa564e0f-0c70-4ab9-b863-0177e6ddd247}")] = pdfreader.Info["Title"];
+                        // update the item's Title field
+                        file.Item[SPBuiltInFieldId.Title] = pdfreader.Info["Title"];
                         // SystemUpdate saves without changing modified time or editor and does not
                         // raise further item events, so this receiver is not re-entered.
                         file.Item.SystemUpdate();

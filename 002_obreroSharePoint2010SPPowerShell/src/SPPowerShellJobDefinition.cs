@@ -36,7 +36,7 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob
         StringBuilder sb;
 
 
-        private Guid fld_Title = new Guid("{fa564e0f-0c70-4ab9-b863-0177e6ddd247}");
+        private Guid fld_Title = SPBuiltInFieldId.Title;
         private Guid fld_ikServerName = new Guid("{6C441249-AFA5-41A8-9964-BC7BD16826B1}");
         private Guid fld_ikTimestamp = new Guid("{E58B26C8-AB63-421A-94E6-BB69C81F75E2}");
         private Guid fld_ikResultText = new Guid("{B41BCDB8-BBB5-4713-82A1-85A6F417E226}");
