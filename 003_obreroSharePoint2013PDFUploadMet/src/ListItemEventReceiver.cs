@@ -37,7 +37,7 @@ namespace obrero.SharePoint2013.PDFUploadMetadataExtractor
                     byte[] bytes = addedFile.OpenBinary();
                     PdfReader pdfRdr = new PdfReader(bytes);
 
-                    if (!string.IsNullOrEmpty((string)pdfRdr.Info["Title"]))
+                    if (!string.IsNullOrEmpty(pdfRdr.Info["Title"]))
                     {
                         addedFile.Item[SPBuiltInFieldId.Title] = pdfRdr.Info["Title"];
                         addedFile.Item.SystemUpdate();
