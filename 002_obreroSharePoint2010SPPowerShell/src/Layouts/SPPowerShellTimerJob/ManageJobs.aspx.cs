@@ -425,7 +425,6 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
 
         void btnDelete_Click(object sender, EventArgs e)
         {
-            SPJobDefinition def = currentJob;
             if (currentJob != null)
             {
                 currentJob.Delete();
@@ -501,7 +500,7 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                 SPSchedule s = null;
                 if (CurrentJob.Schedule is SPDailySchedule)
                 {
-                    SPDailySchedule s2 = new SPDailySchedule()
+                    s = new SPDailySchedule()
                     {
                         BeginHour = ((SPDailySchedule)(currentJob.Schedule)).BeginHour
                         ,
@@ -515,11 +514,10 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                         ,
                         EndSecond = ((SPDailySchedule)(currentJob.Schedule)).EndSecond
                     };
-                    s = s2;
                 }
                 else if (CurrentJob.Schedule is SPMinuteSchedule)
                 {
-                    SPMinuteSchedule s2 = new SPMinuteSchedule()
+                    s = new SPMinuteSchedule()
                     {
                         BeginSecond = ((SPMinuteSchedule)(currentJob.Schedule)).BeginSecond
                         ,
@@ -527,21 +525,19 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                         ,
                         Interval = ((SPMinuteSchedule)(currentJob.Schedule)).Interval
                     };
-                    s = s2;
                 }
                 else if (CurrentJob.Schedule is SPHourlySchedule)
                 {
-                    SPHourlySchedule s2 = new SPHourlySchedule()
+                    s = new SPHourlySchedule()
                     {
                         BeginMinute = ((SPHourlySchedule)(currentJob.Schedule)).BeginMinute
                         ,
                         EndMinute = ((SPHourlySchedule)(currentJob.Schedule)).EndMinute
                     };
-                    s = s2;
                 }
                 else if (CurrentJob.Schedule is SPWeeklySchedule)
                 {
-                    SPWeeklySchedule s2 = new SPWeeklySchedule()
+                    s = new SPWeeklySchedule()
                     {
                         BeginHour = ((SPWeeklySchedule)(currentJob.Schedule)).BeginHour
                         ,
@@ -559,11 +555,10 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                         ,
                         EndDayOfWeek = ((SPWeeklySchedule)(currentJob.Schedule)).EndDayOfWeek
                     };
-                    s = s2;
                 }
                 else if (CurrentJob.Schedule is SPMonthlyByDaySchedule)
                 {
-                    SPMonthlyByDaySchedule s2 = new SPMonthlyByDaySchedule()
+                    s = new SPMonthlyByDaySchedule()
                     {
                         BeginHour = ((SPMonthlyByDaySchedule)(currentJob.Schedule)).BeginHour
                         ,
@@ -575,11 +570,10 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                         ,
                         BeginDay = ((SPMonthlyByDaySchedule)(currentJob.Schedule)).BeginDay
                     };
-                    s = s2;
                 }
                 else if (CurrentJob.Schedule is SPMonthlySchedule)
                 {
-                    SPMonthlySchedule s2 = new SPMonthlySchedule()
+                    s = new SPMonthlySchedule()
                     {
                         BeginHour = ((SPMonthlySchedule)(currentJob.Schedule)).BeginHour
                         ,
@@ -597,7 +591,6 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                         ,
                         EndDay = ((SPMonthlySchedule)(currentJob.Schedule)).EndDay
                     };
-                    s = s2;
                 }
 
                 ((SchedulePicker)SchedulePicker).Schedule = s;
@@ -624,7 +617,7 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
 
             if (dpdServer.SelectedIndex > 0) server = FindServer(new Guid(dpdServer.SelectedValue));
 
-            string psscript0 = scripttemplate;
+            string psscript = scripttemplate;
 
             SPJobDefinition curJobDef = currentJob;
 
@@ -655,7 +648,7 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                 }
 
                 txtPowerShellScript.Text = currentJob.Properties["PSScript"] as string;
-                psscript0 = currentJob.Properties["PSScript"] as string;
+                psscript = currentJob.Properties["PSScript"] as string;
                 curJobDef.IsDisabled = true;
                 curJobDef.Update();
             }
@@ -672,8 +665,6 @@ namespace obrero.SharePoint2010.SPPowerShellTimerJob.Layouts.SPPowerShellTimerJo
                     }
                 }
                 JobNameValidator.IsValid = true;
-
-                string psscript = psscript0;
 
                 SPPowerShellJobDefinition newjd = new SPPowerShellJobDefinition(JobName.Text, timerService, server, cbRunAsJob.Checked ? SPJobLockType.Job : SPJobLockType.None);
 
