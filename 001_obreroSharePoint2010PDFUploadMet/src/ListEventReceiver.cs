@@ -14,7 +14,7 @@ namespace obrero.SharePoint2010.PDFUploadMetadataExtractor
             evCreate.Assembly = typeof(ListItemEventReceiver).Assembly.FullName;
             evCreate.Class = typeof(ListItemEventReceiver).FullName;
             evCreate.Type = erType;
-            // Ordering among receivers on the same list and event; the value is kept as is.
+            // Ordering among receivers on the same list and event.
             evCreate.SequenceNumber = 1000;
             evCreate.Synchronization = SPEventReceiverSynchronization.Synchronous;
             evCreate.HostType = SPEventHostType.List;
